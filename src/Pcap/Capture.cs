@@ -1,0 +1,12 @@
+using SharpPcap;
+
+namespace Pcap
+{
+    class Capture
+    {
+        public static void Start(LivePcapDevice device)
+        {
+
+        }
+    }
+}
