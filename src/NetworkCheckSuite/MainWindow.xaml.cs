@@ -1,7 +1,8 @@
 using Microsoft.Win32;
 using NetworkCheckSuite.Model;
+using PacketDotNet;
 using SharpPcap;
-using SharpPcap.Packets;
+using SharpPcap.LibPcap;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -26,7 +27,7 @@ namespace NetworkCheckSuite
         /// Devices ticked on the Interfaces tab. Start opens and captures on exactly these, and
         /// Stop closes them, so the list must not change while capturing.
         /// </summary>
-        private List<LivePcapDevice> _devices = new List<LivePcapDevice>();
+        private List<LibPcapLiveDevice> _devices = new List<LibPcapLiveDevice>();
         private bool _running = false;
         /// <summary>
         /// Indexes the rows of _hostCollection by address so each address gets a single row; the
@@ -46,7 +47,7 @@ namespace NetworkCheckSuite
         {
             InitializeComponent();
 
-            labelStatus.Content = string.Format("Using SharpPcap v{0}, {1} (VNC and Terminal Services packets are filtered out)", SharpPcap.Version.VersionString, SharpPcap.Pcap.Version);
+            labelStatus.Content = string.Format("Using SharpPcap v{0}, {1} (VNC and Terminal Services packets are filtered out)", SharpPcap.Pcap.SharpPcapVersion, SharpPcap.Pcap.Version);
 
             // Must be set before any capture starts, because OnPacketArrival reads _localIPs for
             // every packet.
@@ -150,7 +151,7 @@ namespace NetworkCheckSuite
         private void windowLoaded(object sender, RoutedEventArgs e)
         {
             // populate the network interface list
-            var devices = LivePcapDeviceList.Instance;
+            var devices = LibPcapLiveDeviceList.Instance;
             foreach (var device in devices)
             {
                 var sp = new StackPanel();
@@ -172,7 +173,7 @@ namespace NetworkCheckSuite
         private void deviceCheckBox_Click(object sender, RoutedEventArgs e)
         {
             var checkbox = sender as CheckBox;
-            var device = checkbox.Tag as LivePcapDevice;
+            var device = checkbox.Tag as LibPcapLiveDevice;
             if (checkbox.IsChecked.GetValueOrDefault())
             {
                 _devices.Add(device);
@@ -206,14 +207,14 @@ namespace NetworkCheckSuite
                     // - pcap_open parameters:
                     //   promiscuous mode
                     //   Read timeout 1000ms
-                    device.Open(DeviceMode.Promiscuous, 1000);
+                    device.Open(DeviceModes.Promiscuous, 1000);
 
                     // try to set the user defined filter and inform when an error with the filter expression occurs
                     try
                     {
-                        // SetFilter throws when the expression does not compile; the box turns red
+                        // Filter throws when the expression does not compile; the box turns red
                         // and starting is abandoned.
-                        device.SetFilter(tcpFilter.Text);
+                        device.Filter = tcpFilter.Text;
                     }
                     catch
                     {
@@ -261,12 +262,13 @@ namespace NetworkCheckSuite
         /// Runs on the UI thread. Packets with neither end local go to the Bad packets list before
         /// the port check, so VNC and Remote Desktop traffic still shows there.
         /// </summary>
-        private void OnPacketArrival(TCPPacket packet)
+        private void OnPacketArrival(TcpPacket packet, PosixTimeval timeval)
         {
-            if (!IsLocalIpAddress(packet.SourceAddress) &&
-                !IsLocalIpAddress(packet.DestinationAddress))
+            var ipPacket = (IPPacket)packet.ParentPacket;
+            if (!IsLocalIpAddress(ipPacket.SourceAddress) &&
+                !IsLocalIpAddress(ipPacket.DestinationAddress))
             {
-                _badPackets.Add(new BadPacket(packet));
+                _badPackets.Add(new BadPacket(packet, timeval));
                 return;
             }
 
@@ -276,14 +278,14 @@ namespace NetworkCheckSuite
             if (srcPort == 5900 || dstPort == 5900) return; // Ignore VNC packets
             if (srcPort == 3389 || dstPort == 3389) return; // Ignore Windows Remote Desktop packets
 
-            IPAddress src = packet.SourceAddress;
+            IPAddress src = ipPacket.SourceAddress;
             // Mirror updates: a 100-byte payload from A:1234 to B:80 adds 100 to A's bytes out and
             // port 1234 to A's ports out, and 100 to B's bytes in and port 80 to B's ports in.
             // Only payload bytes are counted.
-            UpdateHost(src, 0, packet.PayloadDataLength, false, true, srcPort, packet);
+            UpdateHost(src, 0, packet.PayloadData.Length, false, true, srcPort, packet);
                 
-            IPAddress dst = packet.DestinationAddress;
-            UpdateHost(dst, packet.PayloadDataLength, 0, true, false, dstPort, packet);
+            IPAddress dst = ipPacket.DestinationAddress;
+            UpdateHost(dst, packet.PayloadData.Length, 0, true, false, dstPort, packet);
         }
 
         /// <summary>
@@ -323,7 +325,7 @@ namespace NetworkCheckSuite
         /// packet counter and port list receive port. The row is created the first time an address
         /// is seen.
         /// </summary>
-        private void UpdateHost(IPAddress ip, int read, int write, bool inPack, bool outPack, int port, TCPPacket packet)
+        private void UpdateHost(IPAddress ip, int read, int write, bool inPack, bool outPack, int port, TcpPacket packet)
         {
             if (!_hosts.ContainsKey(ip))
             {
@@ -350,14 +352,17 @@ namespace NetworkCheckSuite
         /// the collections bound to the lists may only change there, and capture waits until it is
         /// done. Non-TCP packets are dropped.
         /// </summary>
-        private void device_OnPacketArrival(object sender, CaptureEventArgs e)
+        private void device_OnPacketArrival(object sender, PacketCapture e)
         {
-            // handle TCP packets only
-            if (e.Packet is TCPPacket)
+            // handle TCP packets only; e can't be captured in the lambda, so the raw capture is
+            // taken first
+            var raw = e.GetPacket();
+            var packet = raw.GetPacket().Extract<TcpPacket>();
+            if (packet != null)
             {
                 Dispatcher.Invoke(new Action(() =>
                 {
-                    OnPacketArrival(e.Packet as TCPPacket);
+                    OnPacketArrival(packet, raw.Timeval);
                 }));
             }
         }

@@ -1,10 +1,10 @@
-using SharpPcap;
+using SharpPcap.LibPcap;
 
 namespace Pcap
 {
     class Capture
     {
-        public static void Start(LivePcapDevice device)
+        public static void Start(LibPcapLiveDevice device)
         {
 
         }

@@ -1,4 +1,5 @@
-using SharpPcap.Packets;
+using PacketDotNet;
+using SharpPcap;
 using System;
 using System.Net;
 using System.ComponentModel;
@@ -16,12 +17,12 @@ namespace NetworkCheckSuite.Model
         private string _nameDestination;
         private DateTime _timeStamp;
 
-        public BadPacket(TCPPacket packet)
+        public BadPacket(TcpPacket packet, PosixTimeval timeval)
         {
             LastPacket = packet;
 
             // Capture time from the pcap header, not the time the row was added.
-            _timeStamp = packet.Timeval.Date;
+            _timeStamp = timeval.Date;
 
             // Two independent lookups: either name may arrive first, and each stays null until its
             // own callback runs.
@@ -81,7 +82,7 @@ namespace NetworkCheckSuite.Model
         {
             get
             {
-                return LastPacket.PayloadDataLength;
+                return LastPacket.PayloadData.Length;
             }
         }
 
@@ -90,7 +91,7 @@ namespace NetworkCheckSuite.Model
             get
             {
                 // Dash-separated hex pairs, for example bytes 0x45 and 0x00 become "45-00".
-                return BitConverter.ToString(LastPacket.Data);
+                return BitConverter.ToString(LastPacket.PayloadData);
             }
         }
 
@@ -98,7 +99,7 @@ namespace NetworkCheckSuite.Model
         {
             get
             {
-                return LastPacket.SourceAddress;
+                return ((IPPacket)LastPacket.ParentPacket).SourceAddress;
             }
         }
 
@@ -106,7 +107,7 @@ namespace NetworkCheckSuite.Model
         {
             get
             {
-                return LastPacket.DestinationAddress;
+                return ((IPPacket)LastPacket.ParentPacket).DestinationAddress;
             }
         }
 
@@ -147,7 +148,7 @@ namespace NetworkCheckSuite.Model
             }
         }
 
-        public TCPPacket LastPacket { get; private set; }
+        public TcpPacket LastPacket { get; private set; }
 
         private void NotifyPropertyChanged(String info)
         {
