@@ -59,7 +59,7 @@ namespace NetworkCheckSuite.Tests
         {
             var time = new PosixTimeval(1700000000, 250000);
 
-            var bad = new BadPacket(Capture(new byte[] { 0x45, 0x00 }, time), time);
+            var bad = new BadPacket(CapturedTcpPacket(new byte[] { 0x45, 0x00 }, time), time);
 
             Assert.Equal("2023-11-14T22:13:20.2500000Z", bad.Timestamp);
             Assert.Equal(IPAddress.Parse("127.0.0.1"), bad.SourceAddress);
@@ -68,14 +68,12 @@ namespace NetworkCheckSuite.Tests
             Assert.Equal(80, bad.DestinationPort);
             Assert.Equal(2, bad.Size);
             Assert.Equal("45-00", bad.Data);
+            // The names arrive in the background, so their columns are blanked before comparing.
             string[] columns = bad.ToString().Split('\t');
-            Assert.Equal(10, columns.Length);
-            Assert.Equal(bad.Timestamp, columns[0]);
-            Assert.Equal("127.0.0.1\t1234", columns[1] + "\t" + columns[2]);
-            Assert.Equal("127.0.0.2\t80", columns[4] + "\t" + columns[5]);
-            Assert.Equal("2\t45-00\t" + bad.LastPacket, columns[7] + "\t" + columns[8] + "\t" + columns[9]);
+            columns[3] = columns[6] = "";
+            Assert.Equal(bad.Timestamp + "\t127.0.0.1\t1234\t\t127.0.0.2\t80\t\t2\t45-00\t" + bad.LastPacket, string.Join("\t", columns));
 
-            var empty = new BadPacket(Capture(new byte[0], time), time);
+            var empty = new BadPacket(CapturedTcpPacket(new byte[0], time), time);
             Assert.Equal(0, empty.Size);
             Assert.Equal("", empty.Data);
         }
@@ -83,7 +81,7 @@ namespace NetworkCheckSuite.Tests
         /// <summary>
         /// Parses the frame's bytes as the capture handler does.
         /// </summary>
-        private static TcpPacket Capture(byte[] payload, PosixTimeval time)
+        private static TcpPacket CapturedTcpPacket(byte[] payload, PosixTimeval time)
         {
             var tcp = new TcpPacket(1234, 80) { PayloadData = payload };
             var ip = new IPv4Packet(IPAddress.Parse("127.0.0.1"), IPAddress.Parse("127.0.0.2")) { PayloadPacket = tcp };
