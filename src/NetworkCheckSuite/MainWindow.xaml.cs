@@ -122,6 +122,8 @@ namespace NetworkCheckSuite
         /// </summary>
         private void myPing_PingCompleted(object sender, PingCompletedEventArgs e)
         {
+            // Each click makes its own Ping, which is done with once its answer is in.
+            ((Ping)sender).Dispose();
             if (e.Error != null)
             {
                 pingResult.Text = string.Format("Exception: {0}", e.Error.Message);
@@ -218,17 +220,30 @@ namespace NetworkCheckSuite
                     }
                     catch
                     {
-                        _oldBrush = tcpFilter.BorderBrush;
+                        // Keeps the colour from before the first failure, not the red of a later one.
+                        _oldBrush = _oldBrush ?? tcpFilter.BorderBrush;
                         tcpFilter.BorderBrush = Brushes.Red;
                         device.Close();
                         device.OnPacketArrival -=device_OnPacketArrival;
+                        // The devices before this one already capture; stop and close them as Stop
+                        // would, since the window stays in the not-running state.
+                        foreach (var started in _devices.TakeWhile(d => d != device))
+                        {
+                            try
+                            {
+                                started.StopCapture();
+                            }
+                            catch { }
+                            started.Close();
+                            started.OnPacketArrival -= device_OnPacketArrival;
+                        }
                         return;
                     }
 
                     device.StartCapture();
 
                     // Restores the border colour saved when an earlier filter failed.
-                    tcpFilter.BorderBrush = _oldBrush;
+                    if (_oldBrush != null) tcpFilter.BorderBrush = _oldBrush;
                 }
             }
             else
@@ -250,10 +265,12 @@ namespace NetworkCheckSuite
                     device.OnPacketArrival -= device_OnPacketArrival;
                 }
             }
-            // Label and filter box are set from the old value before it flips: while capturing the
-            // button reads Stop and the filter cannot be edited.
+            // Label, filter box and device list are set from the old value before it flips: while
+            // capturing the button reads Stop and neither the filter nor the ticked devices can be
+            // edited.
             buttonStartStop.Content = _running ? "Start" : "Stop";
             tcpFilter.IsEnabled = _running;
+            listBoxInterfaces.IsEnabled = _running;
             _running = !_running;
         }
 
