@@ -298,11 +298,13 @@ namespace NetworkCheckSuite
             IPAddress src = ipPacket.SourceAddress;
             // Mirror updates: a 100-byte payload from A:1234 to B:80 adds 100 to A's bytes out and
             // port 1234 to A's ports out, and 100 to B's bytes in and port 80 to B's ports in.
-            // Only payload bytes are counted.
-            UpdateHost(src, 0, packet.PayloadData.Length, false, true, srcPort, packet);
+            // Only payload bytes are counted: all bytes after the TCP header, also when PacketDotNet
+            // parses them as a packet of their own (PayloadData is null then).
+            int payloadLength = packet.HeaderSegment.NextSegment().Length;
+            UpdateHost(src, 0, payloadLength, false, true, srcPort, packet);
                 
             IPAddress dst = ipPacket.DestinationAddress;
-            UpdateHost(dst, packet.PayloadData.Length, 0, true, false, dstPort, packet);
+            UpdateHost(dst, payloadLength, 0, true, false, dstPort, packet);
         }
 
         /// <summary>

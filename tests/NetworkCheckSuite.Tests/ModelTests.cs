@@ -76,6 +76,13 @@ namespace NetworkCheckSuite.Tests
             var empty = new BadPacket(CapturedTcpPacket(new byte[0], time), time);
             Assert.Equal(0, empty.Size);
             Assert.Equal("", empty.Data);
+
+            // A payload that PacketDotNet parses as a DRDA packet still counts as payload bytes.
+            var drda = new BadPacket(CapturedTcpPacket(new byte[] { 0x00, 0x0A, 0xD0, 0x01, 0x00, 0x01, 0x00, 0x04, 0x10, 0x41 }, time), time);
+            Assert.True(drda.LastPacket.HasPayloadPacket);
+            Assert.Equal(10, drda.Size);
+            Assert.Equal("00-0A-D0-01-00-01-00-04-10-41", drda.Data);
+            Assert.Contains("\t10\t00-0A-D0-01-00-01-00-04-10-41\t", drda.ToString());
         }
 
         /// <summary>

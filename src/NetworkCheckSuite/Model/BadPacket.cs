@@ -82,7 +82,7 @@ namespace NetworkCheckSuite.Model
         {
             get
             {
-                return LastPacket.PayloadData.Length;
+                return LastPacket.HeaderSegment.NextSegment().Length;
             }
         }
 
@@ -90,8 +90,9 @@ namespace NetworkCheckSuite.Model
         {
             get
             {
-                // Dash-separated hex pairs, for example bytes 0x45 and 0x00 become "45-00".
-                return BitConverter.ToString(LastPacket.PayloadData);
+                // Dash-separated hex pairs, for example bytes 0x45 and 0x00 become "45-00". The bytes
+                // after the TCP header, as Size counts them.
+                return BitConverter.ToString(LastPacket.HeaderSegment.NextSegment().ActualBytes());
             }
         }
 
